@@ -1,0 +1,52 @@
+/*
+ * Starts the example game for a test in a fresh folder and scene, and keeps what the plugin logs.
+ * Tests run one after another, since the engine, the loader and Harmony are process-wide.
+ */
+using System;
+using System.IO;
+using AbsolutePeakEmote;
+using BepInEx.Bootstrap;
+using Example;
+using HarmonyLib;
+using UnityEngine;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests;
+
+public sealed class World : IDisposable
+{
+    private readonly StringWriter _log = new StringWriter();
+    private readonly TextWriter _console = Console.Out;
+    public ExampleGame Game { get; private set; }
+    public string Log => _log.ToString();
+
+    /// <summary>A new folder, so the settings file is the one the test writes, or none.</summary>
+    public World(string settings = null)
+    {
+        Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
+        if (settings != null) WriteSettings(settings);
+        Console.SetOut(_log);
+    }
+
+    public static string SettingsPath => Path.Combine("BepInEx", "config", Plugin.Guid + ".cfg");
+
+    public static void WriteSettings(string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));
+        File.WriteAllText(SettingsPath, text);
+    }
+
+    public ExampleGame Start()
+    {
+        Engine.NewScene();
+        Chainloader.PluginInfos.Clear();
+        new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
+        // The key's statics as a new process has them; Awake only changes them.
+        Plugin.EmoteKey = UnityEngine.InputSystem.Key.K;
+        Plugin.KeyEnabled = true;
+        return Game = new ExampleGame();
+    }
+
+    public void Dispose() => Console.SetOut(_console);
+}
