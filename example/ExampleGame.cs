@@ -1,19 +1,115 @@
 /*
- * The host's part, as the mod loader does it: creates the loader's object and adds the plugin to
- * it, which runs the plugin's Awake.
+ * The host's part: builds the game world (network manager, game manager, four players), loads the
+ * plugin as the mod loader does, connects the first player as the local one and then runs frames.
+ * Each frame takes one command: a key press, a toggle of one of the local player's flags, the
+ * quick menu, a wait, or a look at the players' arms.
  */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
 using AbsolutePeakEmote;
+using GameNetcodeStuff;
+using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace Example;
 
 /// <summary>
-/// Lädt das Plugin wie der Mod-Loader.
+/// Die Beispiel-Welt: vier Spieler, das Plugin und ein Befehl pro Frame.
 /// </summary>
 public sealed class ExampleGame
 {
-    public ExampleGame()
+    public const float FrameSeconds = 1f / 60f;
+    /// <summary>Bones per side in the model: upper arm, forearm, hand and 5 × 3 finger links.</summary>
+    private const int BonesPerSide = 18;
+    private readonly TextWriter _out;
+    private readonly Quaternion[][] _tPose;
+    private int _wait;
+    public PlayerControllerB[] Players { get; }
+    public PlayerControllerB Local => GameNetworkManager.Instance.localPlayerController;
+    /// <summary>True while a wait still holds back the next command.</summary>
+    public bool Waiting => _wait > 0;
+
+    public ExampleGame(TextWriter output)
     {
+        _out = output;
+        new GameObject("NetworkManager", typeof(NetworkManager));
+        new GameObject("GameNetworkManager", typeof(GameNetworkManager));
+        Players = RoundStart.SpawnPlayers("Anna", "Ben", "Clara", "David");
+        foreach (PlayerControllerB p in Players) p.isPlayerControlled = true;
+        // The model is still in its T-pose, before the first frame animates it.
+        _tPose = Players.Select(p => p.thisPlayerModel.bones.Select(b => b.localRotation).ToArray()).ToArray();
         new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        Players[0].ConnectClientToPlayerObject();
+    }
+
+    /// <summary>Applies the command, if any, and runs one frame.</summary>
+    public void Frame(string command)
+    {
+        if (_wait > 0) _wait--;
+        if (!string.IsNullOrWhiteSpace(command)) Apply(command.Trim());
+        Engine.RunFrame(FrameSeconds);
+    }
+
+    private void Apply(string command)
+    {
+        string[] words = command.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        FieldInfo flag = typeof(PlayerControllerB).GetField(command, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        if (words[0] == "wait" && words.Length == 2 && int.TryParse(words[1], out int frames)) _wait = frames;
+        else if (command == "show") Show();
+        else if (command == "menu") Local.quickMenuManager.isMenuOpen = !Local.quickMenuManager.isMenuOpen;
+        else if (flag != null && flag.FieldType == typeof(bool)) flag.SetValue(Local, !(bool)flag.GetValue(Local));
+        else if (!PressKeys(command)) _out.WriteLine($"Unbekannter Befehl: {command}");
+    }
+
+    /// <summary>A key name, optionally behind Ctrl+ or Alt+, goes down in this frame.</summary>
+    private static bool PressKeys(string command)
+    {
+        var keys = new List<Key>();
+        foreach (string name in command.Split('+'))
+        {
+            string keyName = name.ToLowerInvariant() switch { "ctrl" => "LeftCtrl", "alt" => "LeftAlt", _ => name };
+            if (!Enum.TryParse(keyName, true, out Key key) || !Enum.IsDefined(key) || key == Key.None) return false;
+            keys.Add(key);
+        }
+        keys.ForEach(Keyboard.current.Press);
+        return true;
+    }
+
+    /// <summary>Eine Zeile pro Spieler mit Emote-Zustand: Gewicht und Winkel beider Arme.</summary>
+    private void Show()
+    {
+        for (int i = 0; i < Players.Length; i++)
+        {
+            PeakEmoteState state = Players[i].GetComponent<PeakEmoteState>();
+            if (state == null) continue;
+            _out.WriteLine(FormattableString.Invariant(
+                $"#{i} {Players[i].playerUsername} active={state.Active} weight={state.Weight:0.00} L {Arm(i, 0)} R {Arm(i, 1)}"));
+        }
+    }
+
+    /// <summary>
+    /// upper: the shoulder-to-elbow segment above the body's horizontal plane; fore: the elbow-to-wrist
+    /// segment from the body's up axis; fingers: the largest turn of a finger link from its T-pose.
+    /// </summary>
+    private string Arm(int player, int side)
+    {
+        Transform body = Players[player].thisPlayerBody;
+        Transform[] bones = Players[player].thisPlayerModel.bones;
+        int first = side * BonesPerSide;
+        Vector3 upper = body.InverseTransformPoint(bones[first + 1].position) - body.InverseTransformPoint(bones[first].position);
+        Vector3 fore = body.InverseTransformPoint(bones[first + 2].position) - body.InverseTransformPoint(bones[first + 1].position);
+        float fingers = Enumerable.Range(first + 3, BonesPerSide - 3).Max(b => Angle(bones[b].localRotation, _tPose[player][b]));
+        return FormattableString.Invariant(
+            $"upper={90f - Vector3.Angle(upper, new Vector3(0f, 1f, 0f)):0.0} fore={Vector3.Angle(fore, new Vector3(0f, 1f, 0f)):0.0} fingers={fingers:0.0}");
+    }
+
+    private static float Angle(Quaternion a, Quaternion b)
+    {
+        float dot = Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w);
+        return 2f * (float)Math.Acos(Math.Min(1f, dot)) * Mathf.Rad2Deg;
     }
 }

@@ -3,10 +3,14 @@
  * Tests run one after another, since the engine, the loader and Harmony are process-wide.
  */
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using AbsolutePeakEmote;
 using BepInEx.Bootstrap;
 using Example;
+using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
 
@@ -45,8 +49,31 @@ public sealed class World : IDisposable
         // The key's statics as a new process has them; Awake only changes them.
         Plugin.EmoteKey = UnityEngine.InputSystem.Key.K;
         Plugin.KeyEnabled = true;
-        return Game = new ExampleGame();
+        return Game = new ExampleGame(Console.Out);
     }
+
+    /// <summary>Runs each command in its frame, and the frames that a wait holds back.</summary>
+    public void Run(params string[] commands)
+    {
+        foreach (string command in commands)
+        {
+            Game.Frame(command);
+            while (Game.Waiting) Game.Frame(null);
+        }
+    }
+
+    /// <summary>The show line of that player.</summary>
+    public string Show(int player = 0)
+    {
+        Run("show");
+        return Log.Split('\n').Last(l => l.StartsWith($"#{player} "));
+    }
+
+    /// <summary>The numbers of a show line: weight, then upper, fore and fingers of L and of R.</summary>
+    public static float[] Numbers(string showLine)
+        => Regex.Matches(showLine, @"=(-?[\d.]+)").Select(m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
+
+    public static Quaternion[] Pose(PlayerControllerB player) => player.thisPlayerModel.bones.Select(b => b.localRotation).ToArray();
 
     public void Dispose() => Console.SetOut(_console);
 }
