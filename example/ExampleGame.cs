@@ -1,8 +1,8 @@
 /*
  * The host's part: builds the game world (network manager, game manager, four players), loads the
- * plugin as the mod loader does, connects the first player as the local one and then runs frames.
+ * emote-wheel plugin and ours as the mod loader does, connects the first player as the local one and then runs frames.
  * Each frame takes one command: a key press, a toggle of one of the local player's flags, the
- * quick menu, a wait, or a look at the players' arms.
+ * quick menu, a pick in the emote wheel, a wait, or a look at the players' arms.
  */
 using System;
 using System.Collections.Generic;
@@ -10,6 +10,9 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using AbsolutePeakEmote;
+using BepInEx.Bootstrap;
+using BetterEmote;
+using BetterEmote.Patches;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -33,7 +36,8 @@ public sealed class ExampleGame
     /// <summary>True while a wait still holds back the next command.</summary>
     public bool Waiting => _wait > 0;
 
-    public ExampleGame(TextWriter output)
+    /// <summary>With wheel, the emote-wheel plugin is loaded before ours, as its dependency.</summary>
+    public ExampleGame(TextWriter output, bool wheel)
     {
         _out = output;
         new GameObject("NetworkManager", typeof(NetworkManager));
@@ -42,7 +46,9 @@ public sealed class ExampleGame
         foreach (PlayerControllerB p in Players) p.isPlayerControlled = true;
         // The model is still in its T-pose, before the first frame animates it.
         _tPose = Players.Select(p => p.thisPlayerModel.bones.Select(b => b.localRotation).ToArray()).ToArray();
-        new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        var loader = new GameObject("BepInEx_Manager");
+        if (wheel) loader.AddComponent<WheelPlugin>();
+        loader.AddComponent<Plugin>();
         Players[0].ConnectClientToPlayerObject();
     }
 
@@ -59,10 +65,26 @@ public sealed class ExampleGame
         string[] words = command.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         FieldInfo flag = typeof(PlayerControllerB).GetField(command, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
         if (words[0] == "wait" && words.Length == 2 && int.TryParse(words[1], out int frames)) _wait = frames;
+        else if (words[0] == "wheel" && words.Length == 2 && int.TryParse(words[1], out int slot)) Wheel(slot);
         else if (command == "show") Show();
         else if (command == "menu") Local.quickMenuManager.isMenuOpen = !Local.quickMenuManager.isMenuOpen;
         else if (flag != null && flag.FieldType == typeof(bool)) flag.SetValue(Local, !(bool)flag.GetValue(Local));
         else if (!PressKeys(command)) _out.WriteLine($"Unbekannter Befehl: {command}");
+    }
+
+    /// <summary>Opens the wheel, selects the slot, shows its info and closes the wheel.</summary>
+    private void Wheel(int slot)
+    {
+        if (!Chainloader.PluginInfos.ContainsKey("BetterEmotes"))
+        {
+            _out.WriteLine("Kein Emote-Rad geladen.");
+            return;
+        }
+        EmoteKeybindPatch.onEmoteKeyWheelStarted();
+        EmoteKeybindPatch.SelectionWheel.selectedEmoteID = slot;
+        EmoteKeybindPatch.SelectionWheel.displayEmoteInfo();
+        _out.WriteLine("Rad-Info: " + EmoteKeybindPatch.SelectionWheel.emoteInformation.text.Replace("\n", " | "));
+        EmoteKeybindPatch.onEmoteKeyWheelCanceled();
     }
 
     /// <summary>A key name, optionally behind Ctrl+ or Alt+, goes down in this frame.</summary>

@@ -1,14 +1,16 @@
 /*
- * Start of the example: builds the world, loads the plugin and runs 60 frames a second. Standard
+ * Start of the example: builds the world, loads the plugins (the emote wheel unless --no-wheel is
+ * given) and runs 60 frames a second. Standard
  * input gives one command a line, applied in the next frame; the example ends when its input ends.
  */
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using Example;
 
-var game = new ExampleGame(Console.Out);
+var game = new ExampleGame(Console.Out, !args.Contains("--no-wheel"));
 var lines = new BlockingCollection<string>();
 new Thread(() =>
 {

@@ -16,7 +16,9 @@ public class PlayerControllerB : NetworkBehaviour
     public string playerUsername = "Player";
     public bool isPlayerControlled, performingEmote, inSpecialInteractAnimation, isPlayerDead, isCrouching,
         isClimbingLadder, isGrabbingObjectAnimation, inTerminalMenu, isTypingChat;
+#pragma warning disable CS0169 // read by name, through reflection
     private bool isJumping, isWalking;
+#pragma warning restore CS0169
     public float timeSinceStartingEmote;
     public QuickMenuManager quickMenuManager;
     public Transform thisPlayerBody;

@@ -41,7 +41,7 @@ public sealed class World : IDisposable
         File.WriteAllText(SettingsPath, text);
     }
 
-    public ExampleGame Start()
+    public ExampleGame Start(bool wheel = false)
     {
         Engine.NewScene();
         Chainloader.PluginInfos.Clear();
@@ -49,7 +49,7 @@ public sealed class World : IDisposable
         // The key's statics as a new process has them; Awake only changes them.
         Plugin.EmoteKey = UnityEngine.InputSystem.Key.K;
         Plugin.KeyEnabled = true;
-        return Game = new ExampleGame(Console.Out);
+        return Game = new ExampleGame(Console.Out, wheel);
     }
 
     /// <summary>Runs each command in its frame, and the frames that a wait holds back.</summary>
