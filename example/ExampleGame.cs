@@ -36,11 +36,18 @@ public sealed class ExampleGame
     /// <summary>True while a wait still holds back the next command.</summary>
     public bool Waiting => _wait > 0;
 
-    /// <summary>With wheel, the emote-wheel plugin is loaded before ours, as its dependency.</summary>
-    public ExampleGame(TextWriter output, bool wheel)
+    /// <summary>
+    /// With wheel, the emote-wheel plugin is loaded before ours, as its dependency. network "host"
+    /// starts a session on the port, "join" joins the host there and plays the player whose index is
+    /// its client ID; without either the game is offline.
+    /// </summary>
+    public ExampleGame(TextWriter output, bool wheel, string network = null, int port = 0)
     {
         _out = output;
-        new GameObject("NetworkManager", typeof(NetworkManager));
+        var net = new GameObject("NetworkManager", typeof(NetworkManager)).GetComponent<NetworkManager>();
+        net.SetSingleton();
+        if (network == "host") net.StartHost(port);
+        if (network == "join") net.StartClient(port);
         new GameObject("GameNetworkManager", typeof(GameNetworkManager));
         Players = RoundStart.SpawnPlayers("Anna", "Ben", "Clara", "David");
         foreach (PlayerControllerB p in Players) p.isPlayerControlled = true;
@@ -49,7 +56,14 @@ public sealed class ExampleGame
         var loader = new GameObject("BepInEx_Manager");
         if (wheel) loader.AddComponent<WheelPlugin>();
         loader.AddComponent<Plugin>();
-        Players[0].ConnectClientToPlayerObject();
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!net.IsConnectedClient && network == "join")
+        {
+            if (clock.ElapsedMilliseconds > 5000) throw new TimeoutException($"Kein Host auf Port {port}.");
+            Engine.RunFrame(FrameSeconds);
+            System.Threading.Thread.Sleep(10);
+        }
+        Players[net.LocalClientId].ConnectClientToPlayerObject();
     }
 
     /// <summary>Applies the command, if any, and runs one frame.</summary>

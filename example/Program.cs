@@ -1,6 +1,7 @@
 /*
  * Start of the example: builds the world, loads the plugins (the emote wheel unless --no-wheel is
- * given) and runs 60 frames a second. Standard
+ * given), starts or joins a session when `host PORT` or `join PORT` is given, and runs 60 frames a
+ * second. Standard
  * input gives one command a line, applied in the next frame; the example ends when its input ends.
  */
 using System;
@@ -10,7 +11,8 @@ using System.Linq;
 using System.Threading;
 using Example;
 
-var game = new ExampleGame(Console.Out, !args.Contains("--no-wheel"));
+int role = Array.FindIndex(args, a => a == "host" || a == "join");
+var game = new ExampleGame(Console.Out, !args.Contains("--no-wheel"), role < 0 ? null : args[role], role < 0 ? 0 : int.Parse(args[role + 1]));
 var lines = new BlockingCollection<string>();
 new Thread(() =>
 {

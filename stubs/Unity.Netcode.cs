@@ -1,11 +1,18 @@
 /*
- * Stand-in of the network library: the manager with its named messages, the buffers that carry
- * them and the networked objects. No session runs here, so IsListening stays false and nothing is
- * sent.
+ * Stand-in of the network library: a small working replacement that delivers named messages
+ * between processes on this machine, over UDP on the loopback address. A host listens on the
+ * port the user gives and gives each client that connects the next client ID; a client sends only
+ * to the host. What arrives is handed to the handler registered under its name, with the sender's
+ * client ID, on the main thread during a frame. Loopback does not lose datagrams, so nothing is
+ * resent.
  */
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using UnityEngine;
 
 namespace Unity.Collections
@@ -19,24 +26,110 @@ namespace Unity.Netcode
 
     public class NetworkManager : MonoBehaviour
     {
+        /// <summary>What a datagram carries: a client's request, the host's answer, a named message.</summary>
+        private const byte Connect = 1, Accept = 2, Named = 3;
         public static NetworkManager Singleton { get; private set; }
         public const ulong ServerClientId = 0;
-        public CustomMessagingManager CustomMessagingManager { get; } = new CustomMessagingManager();
+        public CustomMessagingManager CustomMessagingManager { get; }
         public NetworkSpawnManager SpawnManager { get; } = new NetworkSpawnManager();
-        public bool IsListening { get; private set; }
+        public bool IsListening => _socket != null;
         public bool IsServer { get; private set; }
+        public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
         public List<ulong> ConnectedClientsIds { get; } = new List<ulong>();
+        private UdpClient _socket;
+        private IPEndPoint _host;
+        private readonly Dictionary<IPEndPoint, ulong> _clientIds = new Dictionary<IPEndPoint, ulong>();
+        private readonly Dictionary<ulong, IPEndPoint> _clients = new Dictionary<ulong, IPEndPoint>();
+        private readonly ConcurrentQueue<(IPEndPoint from, byte[] data)> _received = new ConcurrentQueue<(IPEndPoint, byte[])>();
 
-        private void Awake()
+        public NetworkManager() { CustomMessagingManager = new CustomMessagingManager(this); }
+
+        /// <summary>Makes this the manager that NetworkManager.Singleton gives.</summary>
+        public void SetSingleton() => Singleton = this;
+
+        /// <summary>Listens on the port as client 0 and takes clients.</summary>
+        public void StartHost(int port)
         {
-            if (Singleton == null) Singleton = this;
+            Open(port);
+            IsServer = IsConnectedClient = true;
+            ConnectedClientsIds.Add(ServerClientId);
+        }
+
+        /// <summary>Asks the host on that port for a client ID; it is connected once the answer arrives.</summary>
+        public void StartClient(int port)
+        {
+            Open(0);
+            _host = new IPEndPoint(IPAddress.Loopback, port);
+            _socket.Send(new[] { Connect }, 1, _host);
         }
 
         /// <summary>Leaves the session; a new manager may then become the singleton.</summary>
         public void Shutdown()
         {
+            _socket?.Close();
+            _socket = null;
             if (Singleton == this) Singleton = null;
+        }
+
+        private void Open(int port)
+        {
+            var socket = _socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        IPEndPoint from = null;
+                        byte[] data = socket.Receive(ref from);
+                        _received.Enqueue((from, data));
+                    }
+                }
+                catch (Exception e) when (e is SocketException || e is ObjectDisposedException) { }
+            }) { IsBackground = true }.Start();
+        }
+
+        private void Update()
+        {
+            while (_socket != null && _received.TryDequeue(out var datagram))
+            {
+                byte[] data = datagram.data;
+                if (IsServer && data[0] == Connect && !_clientIds.ContainsKey(datagram.from))
+                {
+                    ulong id = (ulong)_clients.Count + 1;
+                    _clientIds[datagram.from] = id;
+                    _clients[id] = datagram.from;
+                    ConnectedClientsIds.Add(id);
+                    byte[] answer = new byte[9];
+                    answer[0] = Accept;
+                    BitConverter.GetBytes(id).CopyTo(answer, 1);
+                    _socket.Send(answer, answer.Length, datagram.from);
+                }
+                else if (!IsServer && data[0] == Accept)
+                {
+                    LocalClientId = BitConverter.ToUInt64(data, 1);
+                    IsConnectedClient = true;
+                }
+                else if (data[0] == Named && (!IsServer || _clientIds.ContainsKey(datagram.from)))
+                {
+                    CustomMessagingManager.Receive(IsServer ? _clientIds[datagram.from] : ServerClientId, data);
+                }
+            }
+        }
+
+        /// <summary>A client reaches the host only; the host reaches each connected client.</summary>
+        internal void Send(ulong clientId, string name, byte[] payload)
+        {
+            IPEndPoint to = !IsListening ? null : IsServer ? (_clients.TryGetValue(clientId, out var ep) ? ep : null)
+                : clientId == ServerClientId ? _host : null;
+            if (to == null) return;
+            var packet = new MemoryStream();
+            var w = new BinaryWriter(packet);
+            w.Write(Named);
+            w.Write(name);
+            w.Write(payload);
+            _socket.Send(packet.ToArray(), (int)packet.Length, to);
         }
     }
 
@@ -49,10 +142,28 @@ namespace Unity.Netcode
     {
         public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
         private readonly Dictionary<string, HandleNamedMessageDelegate> _handlers = new Dictionary<string, HandleNamedMessageDelegate>();
+        private readonly NetworkManager _manager;
+        internal CustomMessagingManager(NetworkManager manager) { _manager = manager; }
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => _handlers[name] = callback;
-        public void SendNamedMessage(string name, ulong clientId, FastBufferWriter writer, NetworkDelivery delivery) { }
-        public void SendNamedMessage(string name, IReadOnlyList<ulong> clientIds, FastBufferWriter writer, NetworkDelivery delivery) { }
+
+        public void SendNamedMessage(string name, ulong clientId, FastBufferWriter writer, NetworkDelivery delivery)
+            => _manager.Send(clientId, name, writer.ToArray());
+
+        public void SendNamedMessage(string name, IReadOnlyList<ulong> clientIds, FastBufferWriter writer, NetworkDelivery delivery)
+        {
+            foreach (ulong id in clientIds) _manager.Send(id, name, writer.ToArray());
+        }
+
+        /// <summary>A named datagram: its kind, the name, then the writer's bytes.</summary>
+        internal void Receive(ulong senderClientId, byte[] datagram)
+        {
+            var stream = new MemoryStream(datagram);
+            var r = new BinaryReader(stream);
+            r.ReadByte();
+            if (_handlers.TryGetValue(r.ReadString(), out var handler))
+                handler(senderClientId, new FastBufferReader(datagram, (int)stream.Position));
+        }
     }
 
     /// <summary>A struct whose bytes stay on the heap, so copies of it write to the same buffer.</summary>

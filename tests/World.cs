@@ -12,7 +12,9 @@ using BepInEx.Bootstrap;
 using Example;
 using GameNetcodeStuff;
 using HarmonyLib;
+using Unity.Netcode;
 using UnityEngine;
+using Xunit;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -25,12 +27,22 @@ public sealed class World : IDisposable
     public ExampleGame Game { get; private set; }
     public string Log => _log.ToString();
 
-    /// <summary>A new folder, so the settings file is the one the test writes, or none.</summary>
+    /// <summary>
+    /// A new folder, so the settings file is the one the test writes, or none, and a new scene with
+    /// no plugin loaded.
+    /// </summary>
     public World(string settings = null)
     {
         Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
         if (settings != null) WriteSettings(settings);
         Console.SetOut(_log);
+        Engine.NewScene();
+        Chainloader.PluginInfos.Clear();
+        new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
+        // Statics as a new process has them: Awake only changes the key, and a test may leave the wheel open.
+        Plugin.EmoteKey = UnityEngine.InputSystem.Key.K;
+        Plugin.KeyEnabled = true;
+        BetterEmote.Patches.EmoteKeybindPatch.EmoteWheelIsOpened = false;
     }
 
     public static string SettingsPath => Path.Combine("BepInEx", "config", Plugin.Guid + ".cfg");
@@ -41,16 +53,8 @@ public sealed class World : IDisposable
         File.WriteAllText(SettingsPath, text);
     }
 
-    public ExampleGame Start(bool wheel = false)
-    {
-        Engine.NewScene();
-        Chainloader.PluginInfos.Clear();
-        new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
-        // The key's statics as a new process has them; Awake only changes them.
-        Plugin.EmoteKey = UnityEngine.InputSystem.Key.K;
-        Plugin.KeyEnabled = true;
-        return Game = new ExampleGame(Console.Out, wheel);
-    }
+    public ExampleGame Start(bool wheel = false, string network = null, int port = 0)
+        => Game = new ExampleGame(Console.Out, wheel, network, port);
 
     /// <summary>Runs each command in its frame, and the frames that a wait holds back.</summary>
     public void Run(params string[] commands)
@@ -75,5 +79,20 @@ public sealed class World : IDisposable
 
     public static Quaternion[] Pose(PlayerControllerB player) => player.thisPlayerModel.bones.Select(b => b.localRotation).ToArray();
 
-    public void Dispose() => Console.SetOut(_console);
+    /// <summary>Runs frames, as the example does in real time, until the condition holds.</summary>
+    public void RunUntil(Func<bool> condition)
+    {
+        for (int i = 0; i < 2500 && !condition(); i++)
+        {
+            Game.Frame(null);
+            System.Threading.Thread.Sleep(2);
+        }
+        Assert.True(condition());
+    }
+
+    public void Dispose()
+    {
+        Console.SetOut(_console);
+        NetworkManager.Singleton?.Shutdown();
+    }
 }
