@@ -1,8 +1,9 @@
 /*
  * The host's part: builds the game world (network manager, game manager, four players), loads the
- * emote-wheel plugin and ours as the mod loader does, connects the first player as the local one and then runs frames.
- * Each frame takes one command: a key press, a toggle of one of the local player's flags, the
- * quick menu, a pick in the emote wheel, a wait, or a look at the players' arms.
+ * emote-wheel plugin and ours as the mod loader does, connects the local player (after the plugin,
+ * as in the game) and then runs frames. Each frame takes one command: a key press, a toggle of one
+ * of the local player's flags, the quick menu, a pick in the emote wheel, a wait, or a look at the
+ * players' arms.
  */
 using System;
 using System.Collections.Generic;
@@ -57,7 +58,7 @@ public sealed class ExampleGame
         if (wheel) loader.AddComponent<WheelPlugin>();
         loader.AddComponent<Plugin>();
         var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (!net.IsConnectedClient && network == "join")
+        while (network == "join" && !net.IsConnectedClient)
         {
             if (clock.ElapsedMilliseconds > 5000) throw new TimeoutException($"Kein Host auf Port {port}.");
             Engine.RunFrame(FrameSeconds);

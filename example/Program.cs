@@ -1,8 +1,8 @@
 /*
  * Start of the example: builds the world, loads the plugins (the emote wheel unless --no-wheel is
  * given), starts or joins a session when `host PORT` or `join PORT` is given, and runs 60 frames a
- * second. Standard
- * input gives one command a line, applied in the next frame; the example ends when its input ends.
+ * second. Standard input gives one command a line, applied in the next frame; the example ends when
+ * its input ends.
  */
 using System;
 using System.Collections.Concurrent;

@@ -34,7 +34,11 @@ public sealed class World : IDisposable
     public World(string settings = null)
     {
         Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
-        if (settings != null) WriteSettings(settings);
+        if (settings != null)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));
+            File.WriteAllText(SettingsPath, settings);
+        }
         Console.SetOut(_log);
         Engine.NewScene();
         Chainloader.PluginInfos.Clear();
@@ -46,12 +50,6 @@ public sealed class World : IDisposable
     }
 
     public static string SettingsPath => Path.Combine("BepInEx", "config", Plugin.Guid + ".cfg");
-
-    public static void WriteSettings(string text)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));
-        File.WriteAllText(SettingsPath, text);
-    }
 
     public ExampleGame Start(bool wheel = false, string network = null, int port = 0)
         => Game = new ExampleGame(Console.Out, wheel, network, port);
@@ -66,11 +64,12 @@ public sealed class World : IDisposable
         }
     }
 
-    /// <summary>The show line of that player.</summary>
+    /// <summary>The line that a new show prints for that player.</summary>
     public string Show(int player = 0)
     {
+        int start = Log.Length;
         Run("show");
-        return Log.Split('\n').Last(l => l.StartsWith($"#{player} "));
+        return Log.Substring(start).Split('\n').Single(l => l.StartsWith($"#{player} "));
     }
 
     /// <summary>The numbers of a show line: weight, then upper, fore and fingers of L and of R.</summary>
