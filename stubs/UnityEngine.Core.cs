@@ -159,8 +159,7 @@ public static class ImageConversion
 public class Sprite : Object
 {
     public Texture2D texture;
-    public Rect rect;
-    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
 }
 
 public static class Time
