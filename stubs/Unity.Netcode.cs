@@ -10,6 +10,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -40,7 +41,6 @@ namespace Unity.Netcode
         private UdpClient _socket;
         private IPEndPoint _host;
         private readonly Dictionary<IPEndPoint, ulong> _clientIds = new Dictionary<IPEndPoint, ulong>();
-        private readonly Dictionary<ulong, IPEndPoint> _clients = new Dictionary<ulong, IPEndPoint>();
         private readonly ConcurrentQueue<(IPEndPoint from, byte[] data)> _received = new ConcurrentQueue<(IPEndPoint, byte[])>();
 
         public NetworkManager() { CustomMessagingManager = new CustomMessagingManager(this); }
@@ -97,9 +97,8 @@ namespace Unity.Netcode
                 byte[] data = datagram.data;
                 if (IsServer && data[0] == Connect && !_clientIds.ContainsKey(datagram.from))
                 {
-                    ulong id = (ulong)_clients.Count + 1;
+                    ulong id = (ulong)_clientIds.Count + 1;
                     _clientIds[datagram.from] = id;
-                    _clients[id] = datagram.from;
                     ConnectedClientsIds.Add(id);
                     byte[] answer = new byte[9];
                     answer[0] = Accept;
@@ -119,17 +118,22 @@ namespace Unity.Netcode
         }
 
         /// <summary>A client reaches the host only; the host reaches each connected client.</summary>
-        internal void Send(ulong clientId, string name, byte[] payload)
+        internal void Send(ulong clientId, byte[] datagram)
         {
-            IPEndPoint to = !IsListening ? null : IsServer ? (_clients.TryGetValue(clientId, out var ep) ? ep : null)
+            IPEndPoint to = !IsListening ? null : IsServer ? _clientIds.FirstOrDefault(c => c.Value == clientId).Key
                 : clientId == ServerClientId ? _host : null;
-            if (to == null) return;
+            if (to != null) _socket.Send(datagram, datagram.Length, to);
+        }
+
+        /// <summary>A named datagram: its kind, the name, then the writer's bytes.</summary>
+        internal static byte[] Datagram(string name, FastBufferWriter writer)
+        {
             var packet = new MemoryStream();
             var w = new BinaryWriter(packet);
             w.Write(Named);
             w.Write(name);
-            w.Write(payload);
-            _socket.Send(packet.ToArray(), (int)packet.Length, to);
+            w.Write(writer.ToArray());
+            return packet.ToArray();
         }
     }
 
@@ -148,14 +152,15 @@ namespace Unity.Netcode
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => _handlers[name] = callback;
 
         public void SendNamedMessage(string name, ulong clientId, FastBufferWriter writer, NetworkDelivery delivery)
-            => _manager.Send(clientId, name, writer.ToArray());
+            => _manager.Send(clientId, NetworkManager.Datagram(name, writer));
 
         public void SendNamedMessage(string name, IReadOnlyList<ulong> clientIds, FastBufferWriter writer, NetworkDelivery delivery)
         {
-            foreach (ulong id in clientIds) _manager.Send(id, name, writer.ToArray());
+            byte[] datagram = NetworkManager.Datagram(name, writer);
+            foreach (ulong id in clientIds) _manager.Send(id, datagram);
         }
 
-        /// <summary>A named datagram: its kind, the name, then the writer's bytes.</summary>
+        /// <summary>Hands a named datagram's bytes to the handler of its name.</summary>
         internal void Receive(ulong senderClientId, byte[] datagram)
         {
             var stream = new MemoryStream(datagram);
