@@ -40,21 +40,21 @@ internal static class PlayerPatches
         var gnm = GameNetworkManager.Instance;
         // Only the local player reacts to input; other players' states come from the network.
         if (gnm == null || !ReferenceEquals(__instance, gnm.localPlayerController)) return;
-        if (!__instance.isPlayerControlled) return;
 
         PeakEmoteState state = PeakEmoteState.Get(__instance);
         bool canEmote = CanEmote(__instance);
 
         if (state.Active)
         {
-            // Moving, jumping, crouching and similar actions, or starting a standard emote, end
-            // ours at once.
-            if (!canEmote || __instance.performingEmote)
+            // Losing control, dying, moving, jumping, crouching and similar actions, or starting a
+            // standard emote, end ours at once.
+            if (!__instance.isPlayerControlled || !canEmote || __instance.performingEmote)
             {
                 SetLocal(__instance, state, false);
                 return;
             }
         }
+        if (!__instance.isPlayerControlled) return;
 
         if (!Plugin.KeyEnabled) return;
         var keyboard = UnityEngine.InputSystem.Keyboard.current;

@@ -134,11 +134,12 @@ namespace AbsolutePeakEmote
                     var labelRect = (RectTransform)labelGo.transform;
                     labelRect.SetParent(rect, false);
                     // The anchors span the icon's bottom edge and the pivot is the label's top, so
-                    // the caption hangs below the image at 80% of its width and 30% of its height.
+                    // the caption hangs below the image at 80% of its width and 30% of its height;
+                    // the stretched anchors give the full width, so the size delta takes 20% off.
                     labelRect.anchorMin = new Vector2(0f, 0f);
                     labelRect.anchorMax = new Vector2(1f, 0f);
                     labelRect.pivot = new Vector2(0.5f, 1f);
-                    labelRect.sizeDelta = new Vector2(rect.sizeDelta.x * 0.8f, rect.sizeDelta.y * 0.3f);
+                    labelRect.sizeDelta = new Vector2(rect.sizeDelta.x * -0.2f, rect.sizeDelta.y * 0.3f);
                     labelRect.anchoredPosition = Vector2.zero;
                     var label = labelGo.AddComponent<Text>();
                     label.font = infoText.font;
