@@ -48,13 +48,12 @@ internal static class PlayerPatches
         {
             // Losing control, dying, moving, jumping, crouching and similar actions, or starting a
             // standard emote, end ours at once.
-            if (!__instance.isPlayerControlled || !canEmote || __instance.performingEmote)
+            if (!canEmote || __instance.performingEmote)
             {
                 SetLocal(__instance, state, false);
                 return;
             }
         }
-        if (!__instance.isPlayerControlled) return;
 
         if (!Plugin.KeyEnabled) return;
         var keyboard = UnityEngine.InputSystem.Keyboard.current;
@@ -86,8 +85,8 @@ internal static class PlayerPatches
 
     private static bool CanEmote(PlayerControllerB p)
     {
-        return !p.inSpecialInteractAnimation && !p.isPlayerDead && !IsJumping(p) && !IsWalking(p)
-            && !p.isCrouching && !p.isClimbingLadder && !p.isGrabbingObjectAnimation
+        return p.isPlayerControlled && !p.inSpecialInteractAnimation && !p.isPlayerDead && !IsJumping(p)
+            && !IsWalking(p) && !p.isCrouching && !p.isClimbingLadder && !p.isGrabbingObjectAnimation
             && !p.inTerminalMenu && !p.isTypingChat;
     }
 
