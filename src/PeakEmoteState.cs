@@ -130,7 +130,7 @@ public class PeakEmoteState : MonoBehaviour
        
         _fingersL = FindFingers(_handL, "L");
         _fingersR = FindFingers(_handR, "R");
-        var handsBones = new System.Collections.Generic.List<Transform> { _handL, _handR };
+        var handsBones = new List<Transform> { _handL, _handR };
         // Only the hands and the first two links of each finger get rest rotations; the tip only
         // proves that the chain is complete.
         foreach (Transform[] chain in _fingersL) { handsBones.Add(chain[0]); handsBones.Add(chain[1]); }
@@ -145,7 +145,7 @@ public class PeakEmoteState : MonoBehaviour
         // which naming the model uses.
         if (!_bonesValid)
         {
-            System.Collections.Generic.List<string> names = new System.Collections.Generic.List<string>();
+            List<string> names = new List<string>();
             foreach (Transform bone in smr.bones)
                 if (bone != null && (bone.name.Contains("arm") || bone.name.Contains("hand"))) names.Add(bone.name);
             Plugin.Log.LogWarning("Arm-Knochen für Spieler " + _player.playerUsername +
@@ -197,8 +197,8 @@ public class PeakEmoteState : MonoBehaviour
     /// Rest local rotations filled by ComputeRestPose; BlendToRest leaves bones without an entry
     /// unchanged.
     /// </summary>
-    private readonly System.Collections.Generic.Dictionary<Transform, Quaternion> _restLocal
-        = new System.Collections.Generic.Dictionary<Transform, Quaternion>();
+    private readonly Dictionary<Transform, Quaternion> _restLocal
+        = new Dictionary<Transform, Quaternion>();
 
     /// <summary>
     /// Öffnet die Hand (Ruhepose von Hand und Fingern) und richtet die Handfläche aus.
@@ -282,7 +282,7 @@ public class PeakEmoteState : MonoBehaviour
         Transform[] bones = smr.bones;
         // Bind poses are paired with bones by index, so the counts must agree.
         if (bindPoses == null || bindPoses.Length != bones.Length) return;
-        var indexOf = new System.Collections.Generic.Dictionary<Transform, int>();
+        var indexOf = new Dictionary<Transform, int>();
         for (int i = 0; i < bones.Length; i++) if (bones[i] != null) indexOf[bones[i]] = i;
         foreach (Transform bone in bonesToCompute)
         {

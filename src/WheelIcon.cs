@@ -66,7 +66,7 @@ namespace AbsolutePeakEmote
                     {
                         RectTransform rt = bt as RectTransform;
                         if (rt == null) continue;
-                        Vector2 p = (Vector2)wheelT.InverseTransformPoint(rt.position);
+                        Vector2 p = wheelT.InverseTransformPoint(rt.position);
                         if (p.magnitude > 5f) blocks.Add((rt, p));
                     }
                 }
