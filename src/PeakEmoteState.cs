@@ -291,10 +291,10 @@ public class PeakEmoteState : MonoBehaviour
             int boneIdx, parentIdx;
             if (!indexOf.TryGetValue(bone, out boneIdx) || !indexOf.TryGetValue(bone.parent, out parentIdx)) continue;
             Matrix4x4 localToParent = bindPoses[parentIdx] * bindPoses[boneIdx].inverse;
-            Vector3 depart = localToParent.GetColumn(2);
+            Vector3 forward = localToParent.GetColumn(2);
             Vector3 up = localToParent.GetColumn(1);
-            if (depart.sqrMagnitude < 1e-8f || up.sqrMagnitude < 1e-8f) continue;
-            _restLocal[bone] = Quaternion.LookRotation(depart.normalized, up.normalized);
+            if (forward.sqrMagnitude < 1e-8f || up.sqrMagnitude < 1e-8f) continue;
+            _restLocal[bone] = Quaternion.LookRotation(forward.normalized, up.normalized);
         }
     }
 
