@@ -181,7 +181,7 @@ public class PeakEmoteState : MonoBehaviour
         if (!_bonesSearched) FindBones();
         if (!_bonesValid) return;
 
-        float w = Mathf.SmoothStep(0f, 1f, _progress);
+        float w = Weight;
         // The body gives the frame for left/right and up; without it this object's transform is
         // used.
         Transform body = _player.thisPlayerBody != null ? _player.thisPlayerBody : transform;
